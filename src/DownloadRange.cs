@@ -1,0 +1,16 @@
+using System.Formats.Tar;
+using System.Runtime.CompilerServices;
+using RestSharp;
+using RestSharp.Authenticators;
+
+namespace NeocronLauncher.Common
+{
+    /// <summary>
+    /// Being a record, two ranges are equal when Start and End match.
+    /// </summary>
+    public record DownloadRange
+    {
+        public long Start { get; }
+        public long End { get; }
+    }
+}
