@@ -12,5 +12,11 @@ namespace NeocronLauncher.Common
     {
         public long Start { get; }
         public long End { get; }
+
+        public DownloadRange(long start, long end)
+        {
+            Start = start;
+            End = end;
+        }
     }
 }

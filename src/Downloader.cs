@@ -50,6 +50,12 @@ public class Downloader : IDisposable, IAsyncDisposable
         return this;
     }
 
+    public Downloader WithRange(DownloadRange range)
+    {
+        _range = range;
+        return this;
+    }
+
     public async Task Download(long? length)
     {
         var client = new RestClient();
