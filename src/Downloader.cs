@@ -50,6 +50,20 @@ public class Downloader : IDisposable, IAsyncDisposable
         return this;
     }
 
+    public Downloader WriteToFile(string path)
+    {
+        // A file opened here is owned by this class and closed when it is disposed.
+        _output = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+        _outputOwned = true;
+        return this;
+    }
+
+    public Downloader OnBytesRead(AsyncBytesReadCallback callback)
+    {
+        _onBytesRead = callback;
+        return this;
+    }
+
     public Downloader WithRange(DownloadRange range)
     {
         _range = range;

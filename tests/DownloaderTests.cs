@@ -48,4 +48,28 @@ public class DownloaderTests
 
         await Assert.ThrowsAsync<DownloaderException>(() => Download(new MemoryStream(new byte[10]), new DownloadRange(11, -1)));
     }
+
+    [Fact]
+    public async Task ReportsEachReadToTheCallback()
+    {
+        var counts = new List<long>();
+        using (var downloader = new Downloader(PatchServer.Url).WriteToStream(new MemoryStream()))
+            await downloader.OnBytesRead(bytes => { counts.Add(bytes); return Task.CompletedTask; }).Download(null);
+
+        Assert.True(counts.Count > 1);
+        Assert.Equal(Content.Length, counts.Sum());
+    }
+
+    [Fact]
+    public async Task ResumesIntoAFileItOpensAndCloses()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, Content[..1000]);
+        await using (var downloader = new Downloader(PatchServer.Url).WriteToFile(path))
+            await downloader.WithRange(new DownloadRange(1000, -1)).Download(null);
+
+        File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        Assert.Equal(Content, File.ReadAllBytes(path));
+        File.Delete(path);
+    }
 }
