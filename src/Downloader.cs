@@ -113,7 +113,7 @@ public class Downloader : IDisposable, IAsyncDisposable
     {
         PrepareOutputStream();
 
-        var input = await client.DownloadStreamAsync(request);
+        await using var input = await client.DownloadStreamAsync(request);
         var buffer = new byte[256 * 1024]; // 256KB
 
         var stats = new DownloadStats();
