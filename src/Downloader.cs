@@ -97,7 +97,7 @@ public class Downloader : IDisposable, IAsyncDisposable
                     // End is exclusive but HTTP byte ranges are inclusive, so Start 100 and End
                     // 200 send "bytes=100-199".
                     request.AddHeader("Range", $"bytes={_range.Start}-{_range.End - 1}");
-                    length = _range.End - _range.Start - 1;
+                    length = _range.End - _range.Start;
                 }
             }
 
