@@ -1,8 +1,3 @@
-using System.Formats.Tar;
-using System.Runtime.CompilerServices;
-using RestSharp;
-using RestSharp.Authenticators;
-
 namespace NeocronLauncher.Common
 {
     /// <summary>
