@@ -105,7 +105,7 @@ public class Downloader : IDisposable, IAsyncDisposable
         }
         finally
         {
-            client?.Dispose();
+            client.Dispose();
         }
     }
 
@@ -139,7 +139,7 @@ public class Downloader : IDisposable, IAsyncDisposable
                 throw new DownloaderException("Range start is greater than the output streams current size.");
 
             // Writing then begins at Start and overwrites anything already there.
-            _output!.Seek(_range.Start, SeekOrigin.Begin);
+            _output.Seek(_range.Start, SeekOrigin.Begin);
         }
     }
 
